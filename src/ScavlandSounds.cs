@@ -185,7 +185,7 @@ public sealed class Plugin:BaseUnityPlugin
     counter.FirstBlood=firstSetting.Value;counter.Headshots=headSetting.Value;counter.Melee=meleeSetting.Value;
     settingsStamp=File.GetLastWriteTimeUtc(Config.ConfigFilePath);
     if(!enabledSetting.Value || Volume()<=0)StopAudio();
-    else {queue.Clear();if(channel.hasHandle())channel.setVolume(Volume());}
+    else if(channel.hasHandle())channel.setVolume(Volume());
   }
   /// <summary>
   /// Percent becomes 0..1, so 70 gives 0.7. NaN or infinity gives 0.7.

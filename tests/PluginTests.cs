@@ -133,6 +133,8 @@ public sealed class PluginTests:IDisposable
     Edit("Enabled","false");Slay(Enemy());Frames(1);
     Edit("Enabled","true");Edit("WindowSeconds","0.5");Slay(Enemy());Slay(Enemy());Frames(1);
     Assert.Equal("doublekill.wav doublekill.wav",Played());
+    // The fifth kill's killingspree still waits; a volume edit keeps it.
+    Edit("Volume","50");Assert.EndsWith("killingspree.wav",Played());Assert.Contains("at volume 0.50",output.ToString());
   }
   [Fact] public void Leaving_gameplay_breaks_the_chain()
   {
