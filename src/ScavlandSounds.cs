@@ -246,7 +246,7 @@ public sealed class Plugin:BaseUnityPlugin
       if(r==RESULT.OK)sounds.Add(name,s);else Logger.LogWarning("Cannot load "+name+": "+r);
     }
     counter.SetAvailableSounds(sounds.ContainsKey);
-    audioReady=true;Logger.LogInfo("Loaded "+sounds.Count+"/16 announcer sounds. Available combo/spree tiers loop from the beginning; missing clips are skipped.");
+    audioReady=true;Logger.LogInfo("Loaded "+sounds.Count+"/"+names.Length+" announcer sounds. Available combo/spree tiers loop from the beginning; missing clips are skipped.");
   }
   void Update()
   {
